@@ -27,7 +27,7 @@ namespace IxneVio
         [DllImport("user32.dll")]
         static extern IntPtr GetForegroundWindow();
 
-        private String API = "https://api.talvetia.example/";
+        private String API = Environment.GetEnvironmentVariable("CLOUDCONNECT_API") ?? "https://api.talvetia.example/";
 
         private bool hasNetwork = true;
 

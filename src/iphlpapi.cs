@@ -89,6 +89,23 @@ namespace IxneVio {
         public static extern int DeleteIpForwardEntry(ref MIB_IPFORWARDROW pRoute);
 
         [DllImport("iphlpapi", CharSet = CharSet.Auto)]
+        public static extern int GetInterfaceInfo(IntPtr pIfTable, ref int dwOutBufLen);
+
+        [DllImport("iphlpapi", CharSet = CharSet.Auto)]
+        public static extern int GetBestInterface(uint dwDestAddr, out uint pdwBestIfIndex);
+
+        /// <summary>
+        /// One row of GetInterfaceInfo's table: the index and a name such as
+        /// "\DEVICE\TCPIP_{GUID}". Rows follow the table's 4-byte count.
+        /// </summary>
+        [ComVisible(false)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        internal struct IP_ADAPTER_INDEX_MAP {
+            internal uint Index;
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] internal string Name;
+        }
+
+        [DllImport("iphlpapi", CharSet = CharSet.Auto)]
         private static extern uint GetIpInterfaceEntry(IntPtr pRoute);
 
         [DllImport("iphlpapi", CharSet = CharSet.Auto)]
@@ -415,6 +432,29 @@ namespace IxneVio {
             return rows;
         }
 
+
+        /// <summary>
+        /// Every adapter the system lists, from GetInterfaceInfo.
+        /// </summary>
+        public static List<IP_ADAPTER_INDEX_MAP> GetAdapters() {
+            var size = 0;
+            GetInterfaceInfo(IntPtr.Zero, ref size);
+            var buffer = Marshal.AllocHGlobal(size);
+            var adapters = new List<IP_ADAPTER_INDEX_MAP>();
+            try {
+                if (GetInterfaceInfo(buffer, ref size) == 0) {
+                    var count = Marshal.ReadInt32(buffer);
+                    var p = buffer + 4;
+                    for (var i = 0; i < count; i++) {
+                        adapters.Add(Marshal.PtrToStructure<IP_ADAPTER_INDEX_MAP>(p));
+                        p += Marshal.SizeOf<IP_ADAPTER_INDEX_MAP>();
+                    }
+                }
+            } finally {
+                Marshal.FreeHGlobal(buffer);
+            }
+            return adapters;
+        }
 
         /// <summary>
         /// A default route has destination 0.0.0.0. With the sorted table, the first such row's

@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using Xunit;
+
+namespace IxneVio.Tests
+{
+    /// <summary>
+    /// The rules under the jobs: how replies are read and how the secret is kept.
+    /// </summary>
+    public class CommonTests
+    {
+        [Fact]
+        public void ReplyBecomesTheTypesTheCallbacksCast()
+        {
+            Dictionary<String, Object> reply = Common.parseReply("{\"ok\":true,\"msg\":\"2024-01-02T03:04:05Z\",\"pop\":{\"CTN\":\"a:1\"},\"routes\":[\"10.0.0.0/8\"],\"n\":3}");
+            Assert.Equal(true, reply["ok"]);
+            Assert.Equal("2024-01-02T03:04:05Z", reply["msg"]);
+            Assert.Equal("a:1", ((Dictionary<String, Object>)reply["pop"])["CTN"]);
+            Assert.Equal("10.0.0.0/8", ((List<Object>)reply["routes"])[0]);
+        }
+
+        [Fact]
+        public void SecretKeptForRunAndStoredOnlyWithNext()
+        {
+            Common.sets("first", true);
+            Common.sets("second", false);
+            Assert.Equal("second", Common.s());
+            Assert.Equal("first", Common.GetRegistData("secret"));
+            Common.sets("", false);
+            Assert.Equal("", Common.s());
+            Assert.Equal("first", Common.GetRegistData("secret"));
+            Common.sets("", true);
+            Assert.Equal("", Common.GetRegistData("secret"));
+        }
+    }
+}
