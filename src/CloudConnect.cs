@@ -215,8 +215,8 @@ namespace IxneVio
             secretkeyInput.MouseClick += delegate (Object a, MouseEventArgs b) { secretkeyInput.Text = ""; };
             secretkeyInput.KeyDown += new KeyEventHandler(inputKeyDown);
 
-            setu2fInput.GotFocus += delegate (Object a, EventArgs b) { secretkeyInput.Text = ""; };
-            setu2fInput.MouseClick += delegate (Object a, MouseEventArgs b) { secretkeyInput.Text = ""; };
+            setu2fInput.GotFocus += delegate (Object a, EventArgs b) { setu2fInput.Text = ""; };
+            setu2fInput.MouseClick += delegate (Object a, MouseEventArgs b) { setu2fInput.Text = ""; };
 
             // Form width is the bgBox width plus the non-client border, taken as Width minus
             // ClientSize.Width. The height adds one 3D border.
@@ -1160,10 +1160,9 @@ namespace IxneVio
             if (data.ContainsKey("msg"))
             {
                 infoLabel.Text = (String)data["msg"];
-                // Only a match after the first character counts, since IndexOf returns 0 for a
-                // match at the start. On a match the stored secret is cleared and the user goes
-                // back to sign-in.
-                if (((String)data["msg"]).IndexOf("登录") > 0 || ((String)data["msg"]).IndexOf("login again") > 0)
+                // A match anywhere, the start included, clears the stored secret and sends the
+                // user back to sign-in.
+                if (((String)data["msg"]).IndexOf("登录") >= 0 || ((String)data["msg"]).IndexOf("login again") >= 0)
                 {
                     Common.sets("", true);
                     secondcodeInput.Text = "";

@@ -253,5 +253,20 @@ namespace IxneVio.Tests
             Assert.Equal("Unable To Connect Server", app.Text("infoLabel"));
             Assert.True(app.Shown("loginPanel"));
         }
+
+        [Fact]
+        public void FocusOnKeyBindingFieldEmptiesIt()
+        {
+            App app = Start();
+            SignIn(app, "frank@corp", "Passw0rd!");
+            app.WaitShown("setu2fPanel");
+            app.Type("setu2fInput", "stale");
+            app.Type("secretkeyInput", "other");
+            Ui.Run(() => typeof(Control).GetMethod("OnGotFocus", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Get<TextBox>("setu2fInput"), new Object[] { EventArgs.Empty }));
+            Assert.Equal("", app.Text("setu2fInput"));
+            app.Type("setu2fInput", "stale");
+            Ui.Run(() => typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Get<TextBox>("setu2fInput"), new Object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) }));
+            Assert.Equal("", app.Text("setu2fInput"));
+        }
     }
 }

@@ -150,6 +150,16 @@ namespace IxneVio.Tests
         }
 
         [Fact]
+        public void RefusalStartingWithLoginGoesBackToSignIn()
+        {
+            App app = SignedIn();
+            app.Call("connectSessionInited", new Dictionary<String, Object> { { "ok", false }, { "msg", "登录已失效，请重新登录" } });
+            Assert.True(app.Shown("loginPanel"));
+            Assert.False(app.Shown("connectPanel"));
+            Assert.Equal("", Common.s());
+        }
+
+        [Fact]
         public void RouteThatWasThereBeforeStaysAfterDisconnect()
         {
             uint dest = iphlpapi.IPAddressToNumber("172.20.9.0"), mask = iphlpapi.IPAddressToNumber("255.255.255.0");
