@@ -31,7 +31,6 @@ namespace IxneVio
         private const int ERROR_IO_PENDING = 997;
         private const uint DHCP_LEASE_SECONDS = 31536000;
         private const int MTU = 1500;
-        private const int RUNNING = 0;
 
         [DllImport("kernel32", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "CreateFileW")]
         private static extern IntPtr CreateFile(String name, uint access, uint share, IntPtr security, uint creation, uint flags, IntPtr template);
@@ -80,7 +79,7 @@ namespace IxneVio
         private readonly object routeLock = new object();
         private readonly List<uint[]> serverRoutes = new List<uint[]>();
         private readonly List<uint[]> addedRoutes = new List<uint[]>();
-        private int stopping = RUNNING;
+        private volatile bool stopping;
 
         public void setMessageCallback(MessageEventHandler callback)
         {
@@ -150,7 +149,7 @@ namespace IxneVio
         public void connectAction(Action<int> callback)
         {
             SynchronizationContext ui = SynchronizationContext.Current;
-            Thread worker = new Thread(() =>
+            startThread(() =>
             {
                 int ret = connectWork();
                 if (ui != null)
@@ -162,8 +161,6 @@ namespace IxneVio
                     callback(ret);
                 }
             });
-            worker.IsBackground = true;
-            worker.Start();
         }
 
         private int connectWork()
@@ -179,7 +176,7 @@ namespace IxneVio
                 gatewayAddress = iphlpapi.IPAddressToNumber(gateway);
                 mask = prefixMask(int.Parse(cidr));
             }
-            catch (Exception e) when (e is FormatException || e is OverflowException || e is IndexOutOfRangeException || e is ArgumentException || e is NullReferenceException)
+            catch (Exception)
             {
                 return -4;
             }
@@ -187,7 +184,8 @@ namespace IxneVio
             {
                 return -4;
             }
-            Interlocked.Exchange(ref stopping, RUNNING);
+            stopping = false;
+            VpnStream stream = null;
             try
             {
                 if (!openAdapter())
@@ -203,7 +201,7 @@ namespace IxneVio
                     closeAdapter();
                     return -3;
                 }
-                VpnStream stream = VpnStream.Connect(server) ?? VpnStream.Connect(relayServer);
+                stream = VpnStream.Connect(server) ?? VpnStream.Connect(relayServer);
                 if (stream == null)
                 {
                     closeAdapter();
@@ -224,11 +222,11 @@ namespace IxneVio
             catch (Exception)
             {
                 removeRoutes();
-                if (vpnStream != null)
+                if (stream != null)
                 {
-                    vpnStream.Close();
-                    vpnStream = null;
+                    stream.Close();
                 }
+                vpnStream = null;
                 closeAdapter();
                 return -2;
             }
@@ -462,7 +460,7 @@ namespace IxneVio
             IntPtr buffer = Marshal.AllocHGlobal(MTU + 100);
             try
             {
-                while (Volatile.Read(ref stopping) == RUNNING)
+                while (!stopping)
                 {
                     int read;
                     if (!ReadFile(tap, buffer, MTU + 100, out read, overlapped) && !completed(overlapped, out read))
@@ -497,7 +495,6 @@ namespace IxneVio
         {
             int size = Marshal.SizeOf(typeof(NativeOverlapped));
             IntPtr overlapped = Marshal.AllocHGlobal(size);
-            Marshal.Copy(new byte[size], 0, overlapped, size);
             NativeOverlapped o = new NativeOverlapped();
             o.EventHandle = CreateEvent(IntPtr.Zero, true, false, null);
             Marshal.StructureToPtr(o, overlapped, false);
@@ -568,7 +565,7 @@ namespace IxneVio
         /// </summary>
         public void disconnectAction()
         {
-            Interlocked.Exchange(ref stopping, 1);
+            stopping = true;
             VpnStream stream = vpnStream;
             vpnStream = null;
             if (stream != null)

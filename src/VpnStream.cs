@@ -89,7 +89,6 @@ namespace IxneVio
             }
             catch (IOException)
             {
-                Close();
                 return false;
             }
         }
