@@ -365,14 +365,14 @@ namespace StubServer
             return secrets.TryGetValue((String)args["secret"] ?? "", out owner) && owner[0] == username && owner[1] == ((String)args["udid"] ?? "");
         }
 
-        private JObject bound(JObject acct, String authenticator)
+        private JObject bound(JObject acct, String authenticator, String msg = "Bound, please sign in")
         {
             String username = (String)acct["username"];
             acct["authenticator"] = authenticator;
             acct.Remove("setup");
             pending.Remove(username);
             newTotp.Remove(username);
-            return new JObject { { "ok", true }, { "username", username }, { "msg", "Bound, please sign in" } };
+            return new JObject { { "ok", true }, { "username", username }, { "msg", msg } };
         }
 
         /// <summary>
@@ -391,7 +391,7 @@ namespace StubServer
             {
                 secrets.Remove(s);
             }
-            return bound(acct, (String)acct["authenticator"]);
+            return bound(acct, (String)acct["authenticator"], "Password set, please sign in");
         }
 
         private JObject signupCheck(JObject args)
