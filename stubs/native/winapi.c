@@ -286,12 +286,11 @@ static uint16_t checksum(const uint8_t *data, int length) {
     return (uint16_t)~sum;
 }
 
-/* Once the adapter is up: the lease's routes, Connected, and one echo request to the gateway. */
+/* Once the adapter is configured: the lease's routes and one echo request to the gateway. */
 static void maybe_come_up(void) {
     char a[16], g[16];
     if (!media_up || !tun_set || !masq_set || came_up) return;
     came_up = 1;
-    interfaces[1].connected = 1;
     insert_route(tap_network, tap_mask, tap_address, TAP_INDEX, interfaces[1].metric, 3);
     insert_route(0, 0, dhcp_server, TAP_INDEX, interfaces[1].metric, 4);
     static const char text[] = "cloudconnect";
@@ -355,7 +354,7 @@ int DeviceIoControl(intptr_t device, uint32_t code, uint8_t *in, int in_size, ui
     if (!ok) {
     } else if (code == 0x220018 && in_size >= 4) {
         fprintf(stderr, "[winapi-stub] tap media status %s\n", w[0] ? "connected" : "disconnected");
-        if (w[0]) media_up = 1; else go_down();
+        if (w[0]) media_up = interfaces[1].connected = 1; else go_down();
     } else if (code == 0x220028 && in_size >= 12) {
         tap_address = w[0];
         tap_network = w[1];
