@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -23,7 +22,7 @@ namespace IxneVio.Tests
             app.WaitText("versionLabel", "Update To v2.110, Current v2.105");
 
             Label version = app.Get<Label>("versionLabel");
-            Ui.Post(() => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(version, new Object[] { EventArgs.Empty }));
+            Ui.Post(() => Ui.Raise(version, "OnClick", EventArgs.Empty));
             Ui.Until(() => Application.OpenForms.OfType<UpdateForm>().Any(), "the update dialog");
             Ui.Run(() => Application.OpenForms.OfType<UpdateForm>().First().Close());
         }
@@ -83,7 +82,7 @@ namespace IxneVio.Tests
             SignIn(first, "grace@corp", "Passw0rd!");
             first.WaitShown("connectPanel");
             first.Dispose();
-            typeof(Common).GetField("secret", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            NewRun();
 
             App app = Start();
             app.WaitShown("connectPanel");
@@ -262,10 +261,10 @@ namespace IxneVio.Tests
             app.WaitShown("setu2fPanel");
             app.Type("setu2fInput", "stale");
             app.Type("secretkeyInput", "other");
-            Ui.Run(() => typeof(Control).GetMethod("OnGotFocus", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Get<TextBox>("setu2fInput"), new Object[] { EventArgs.Empty }));
+            Ui.Raise(app.Get<TextBox>("setu2fInput"), "OnGotFocus", EventArgs.Empty);
             Assert.Equal("", app.Text("setu2fInput"));
             app.Type("setu2fInput", "stale");
-            Ui.Run(() => typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app.Get<TextBox>("setu2fInput"), new Object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) }));
+            Ui.Raise(app.Get<TextBox>("setu2fInput"), "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
             Assert.Equal("", app.Text("setu2fInput"));
         }
     }

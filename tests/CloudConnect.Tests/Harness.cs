@@ -62,6 +62,14 @@ namespace IxneVio.Tests
             invoker.BeginInvoke(work);
         }
 
+        /// <summary>
+        /// Raises a control's event through its protected On... method, as the user's action does.
+        /// </summary>
+        public static void Raise(Control control, String method, EventArgs e)
+        {
+            Run(() => typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new Object[] { e }));
+        }
+
         public static void Until(Func<bool> condition, String what, int seconds = 15)
         {
             DateTime end = DateTime.Now.AddSeconds(seconds);
@@ -121,7 +129,7 @@ namespace IxneVio.Tests
         /// </summary>
         public void Click(String button)
         {
-            Ui.Run(() => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Get<Button>(button), new Object[] { EventArgs.Empty }));
+            Ui.Raise(Get<Button>(button), "OnClick", EventArgs.Empty);
         }
 
         public bool Shown(String control)
@@ -168,7 +176,7 @@ namespace IxneVio.Tests
         protected TestBase(bool tunnelsDown = false)
         {
             Registry.CurrentUser.DeleteSubKeyTree(@"Software\CloudConnect", false);
-            typeof(Common).GetField("secret", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            NewRun();
             lock (shared)
             {
                 console.GetStringBuilder().Clear();
@@ -180,6 +188,14 @@ namespace IxneVio.Tests
             Server = new ApiServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "accounts.json")) { TunnelsDown = tunnelsDown };
             Server.Start(port);
             Environment.SetEnvironmentVariable("CLOUDCONNECT_API", Server.Address);
+        }
+
+        /// <summary>
+        /// Common forgets this run's secret, as a new start of the program has none in memory.
+        /// </summary>
+        protected static void NewRun()
+        {
+            typeof(Common).GetField("secret", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
         protected App Start()
