@@ -30,7 +30,7 @@ namespace IxneVio
         private const uint FILE_FLAG_OVERLAPPED = 0x40000000;
         private const int ERROR_IO_PENDING = 997;
         private const uint DHCP_LEASE_SECONDS = 31536000;
-        private const int MTU = 1500;
+        private const int BUFFER = 1600;
 
         [DllImport("kernel32", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "CreateFileW")]
         private static extern IntPtr CreateFile(String name, uint access, uint share, IntPtr security, uint creation, uint flags, IntPtr template);
@@ -327,7 +327,7 @@ namespace IxneVio
                 uint original = iphlpapi.IPAddressToNumber(defaultGateway);
                 uint index;
                 iphlpapi.GetBestInterface(original, out index);
-                foreach (String host in servers.Where(s => !String.IsNullOrEmpty(s)))
+                foreach (String host in servers)
                 {
                     addRoute(serverRoutes, hostAddress(host), 0xFFFFFFFF, original, index);
                 }
@@ -341,15 +341,15 @@ namespace IxneVio
                 }
                 foreach (String route in split(disableRoutes))
                 {
-                    uint[] r = cidrRoute(route, gatewayAddress, tapIndex);
-                    iphlpapi.deleteIpForwardEntry(r[0], r[1], r[2], r[3]);
+                    uint[] r = cidrRoute(route);
+                    iphlpapi.deleteIpForwardEntry(r[0], r[1], gatewayAddress, tapIndex);
                 }
             }
         }
 
         private static void addRoute(List<uint[]> added, String cidr, uint nextHop, uint ifIndex)
         {
-            uint[] r = cidrRoute(cidr, nextHop, ifIndex);
+            uint[] r = cidrRoute(cidr);
             addRoute(added, r[0], r[1], nextHop, ifIndex);
         }
 
@@ -365,11 +365,14 @@ namespace IxneVio
             }
         }
 
-        private static uint[] cidrRoute(String cidr, uint nextHop, uint ifIndex)
+        /// <summary>
+        /// "10.8.0.0/16" as destination and mask; an address alone is a host route.
+        /// </summary>
+        private static uint[] cidrRoute(String cidr)
         {
-            String[] parts = cidr.Trim().Split('/');
+            String[] parts = cidr.Split('/');
             uint mask = prefixMask(parts.Length > 1 ? int.Parse(parts[1]) : 32);
-            return new uint[] { iphlpapi.IPAddressToNumber(parts[0]) & mask, mask, nextHop, ifIndex };
+            return new uint[] { iphlpapi.IPAddressToNumber(parts[0]) & mask, mask };
         }
 
         private void removeRoutes()
@@ -421,55 +424,52 @@ namespace IxneVio
         /// </summary>
         private void tunnelToAdapter(VpnStream stream)
         {
-            IntPtr overlapped = newOverlapped();
-            IntPtr buffer = Marshal.AllocHGlobal(MTU + 100);
-            try
+            carry((overlapped, buffer) =>
             {
-                while (true)
+                byte[] payload;
+                byte type = stream.Receive(out payload);
+                if (type == VpnStream.DATA && payload.Length <= BUFFER)
                 {
-                    byte[] payload;
-                    byte type = stream.Receive(out payload);
-                    if (type == VpnStream.DATA && payload.Length <= MTU + 100)
-                    {
-                        Marshal.Copy(payload, 0, buffer, payload.Length);
-                        int written;
-                        if (!WriteFile(tap, buffer, payload.Length, out written, overlapped) && !completed(overlapped, out written))
-                        {
-                            break;
-                        }
-                    }
-                    else if (type == VpnStream.EVENT && payload.Length == 4 && messageCallback != null)
-                    {
-                        messageCallback((payload[0] << 24) | (payload[1] << 16) | (payload[2] << 8) | payload[3]);
-                    }
+                    Marshal.Copy(payload, 0, buffer, payload.Length);
+                    int written;
+                    return WriteFile(tap, buffer, payload.Length, out written, overlapped) || completed(overlapped, out written);
                 }
-            }
-            catch (System.IO.IOException)
-            {
-            }
-            finally
-            {
-                freeOverlapped(overlapped);
-                Marshal.FreeHGlobal(buffer);
-            }
+                if (type == VpnStream.EVENT && payload.Length == 4 && messageCallback != null)
+                {
+                    messageCallback((payload[0] << 24) | (payload[1] << 16) | (payload[2] << 8) | payload[3]);
+                }
+                return true;
+            });
         }
 
         private void adapterToTunnel(VpnStream stream)
         {
+            carry((overlapped, buffer) =>
+            {
+                int read;
+                if (stopping || !(ReadFile(tap, buffer, BUFFER, out read, overlapped) || completed(overlapped, out read)))
+                {
+                    return false;
+                }
+                byte[] packet = new byte[read];
+                Marshal.Copy(buffer, packet, 0, read);
+                stream.SendData(packet);
+                return true;
+            });
+        }
+
+        /// <summary>
+        /// Repeats step with its own overlapped structure and packet buffer until it returns
+        /// false or the tunnel closes.
+        /// </summary>
+        private static void carry(Func<IntPtr, IntPtr, bool> step)
+        {
             IntPtr overlapped = newOverlapped();
-            IntPtr buffer = Marshal.AllocHGlobal(MTU + 100);
+            IntPtr buffer = Marshal.AllocHGlobal(BUFFER);
             try
             {
-                while (!stopping)
+                while (step(overlapped, buffer))
                 {
-                    int read;
-                    if (!ReadFile(tap, buffer, MTU + 100, out read, overlapped) && !completed(overlapped, out read))
-                    {
-                        break;
-                    }
-                    byte[] packet = new byte[read];
-                    Marshal.Copy(buffer, packet, 0, read);
-                    stream.SendData(packet);
                 }
             }
             catch (System.IO.IOException)
