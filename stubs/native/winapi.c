@@ -6,9 +6,9 @@
  * Connected once its media status is set, sends one ICMP echo request from its address to the
  * tunnel gateway when it comes up, and logs the packets written to it.
  *
- * Environment: STUB_NO_TAP=1 hides the TAP adapter; STUB_GATEWAY sets the default gateway
- * (10.0.2.2); SIGUSR1 moves the default route to STUB_NEXT_GATEWAY (10.0.2.3), as a network
- * change would. The model's addresses are only table entries: no traffic is sent to them.
+ * Environment: STUB_NO_TAP=1 hides the TAP adapter. The default gateway is 10.0.2.2; SIGUSR1
+ * moves the default route to STUB_NEXT_GATEWAY (10.0.2.3), as a network change would. The
+ * model's addresses are only table entries: no traffic is sent to them.
  */
 #include <arpa/inet.h>
 #include <pthread.h>
@@ -124,8 +124,7 @@ static void on_network_change(int sig) {
 static void init(void) {
     if (initialized) return;
     initialized = 1;
-    const char *gw = getenv("STUB_GATEWAY");
-    gateway = addr(gw ? gw : "10.0.2.2");
+    gateway = addr("10.0.2.2");
     lan_mask = addr("255.255.255.0");
     lan_address = (gateway & lan_mask) | (addr("0.0.0.15") & ~lan_mask);
     insert_route(0, 0, gateway, LAN_INDEX, 25, 4);
