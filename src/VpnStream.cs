@@ -163,15 +163,14 @@ namespace IxneVio
                 Buffer.BlockCopy(plain, 1, payload, 0, payload.Length);
                 return plain[0];
             }
-            catch (Exception e) when (!(e is IOException))
+            catch (Exception e)
             {
                 open = false;
+                if (e is IOException)
+                {
+                    throw;
+                }
                 throw new IOException("tunnel closed", e);
-            }
-            catch (IOException)
-            {
-                open = false;
-                throw;
             }
         }
 

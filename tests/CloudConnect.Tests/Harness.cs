@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -181,12 +179,8 @@ namespace IxneVio.Tests
             {
                 console.GetStringBuilder().Clear();
             }
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
             Server = new ApiServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "accounts.json")) { TunnelsDown = tunnelsDown };
-            Server.Start(port);
+            Server.Start(TunnelServer.ClosedPort());
             Environment.SetEnvironmentVariable("CLOUDCONNECT_API", Server.Address);
         }
 
