@@ -150,6 +150,7 @@ namespace IxneVio
                 /* Login */
                 label4username2.Text = "Username";
                 codeLabel.Text = "SMS Verification code";
+                sendcodeBtn.Text = "Send Code";
                 passwordLabel.Text = "Password";
                 secondcodeLabel.Text = "2-Step Verification code";
                 secretkeyLabel.Text = "Yubico Key";

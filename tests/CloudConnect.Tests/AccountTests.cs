@@ -35,6 +35,7 @@ namespace IxneVio.Tests
             Assert.Equal("SMS verification code required", app.Text("infoLabel"));
             Assert.True(app.Shown("codeInput"));
             Assert.Equal("sms", Stored("authenticator"));
+            Assert.Equal("Send Code", app.Text("sendcodeBtn"));
 
             app.Click("sendcodeBtn");
             app.WaitText("sendcodeBtn", "59s");
