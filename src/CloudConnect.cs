@@ -742,9 +742,9 @@ namespace IxneVio
                     this.connectToken = (String)data["token"];
                     this.loginPanel.Visible = false;
                     String u = (String)data["username"];
-                    // Masks the middle of the name, e.g. "abcdefghijk" becomes "abc****hijk". The
-                    // name needs at least 7 characters or Substring throws.
-                    u = u.Substring(0, 3) + "****" + u.Substring(7);
+                    // Masks the middle of the name, e.g. "abcdefghijk" becomes "abc****hijk". A
+                    // name shorter than 7 characters keeps at most its first 3, e.g. "ivy****".
+                    u = u.Substring(0, Math.Min(3, u.Length)) + "****" + u.Substring(Math.Min(7, u.Length));
                     this.connectUserLabel.Text = u;
                     this.connectPanel.Visible = true;
                     if (data.ContainsKey("info")) {
@@ -1461,6 +1461,7 @@ namespace IxneVio
         /// </summary>
         private void signuped(Dictionary<string, Object> data)
         {
+            signup_Btn.Enabled = true;
             if (data != null)
             {
                 if ((bool)data["ok"] == true)
@@ -1492,7 +1493,7 @@ namespace IxneVio
             args["nickname"] = signup_nameInput.Text;
             args["comment"] = signup_commentInput.Text;
             args["password"] = signup_passwordInput.Text;
-            signup_nextBtn.Enabled = false;
+            signup_Btn.Enabled = false;
             Common.apiProcess(args, signuped);
         }
 

@@ -402,13 +402,16 @@ namespace IxneVio {
 
         /// <summary>
         /// The row is usually one read by GetInterface with fields such as Metric changed. The
-        /// buffer is freed after the call.
+        /// buffer is freed after the call, and a nonzero result throws ExternalException.
         /// </summary>
         public static void SetInterface(MIB_IPINTERFACE_ROW r) {
             var ptr = Marshal.AllocHGlobal(Marshal.SizeOf<MIB_IPINTERFACE_ROW>());
             Marshal.StructureToPtr(r, ptr, false);
-            SetIpInterfaceEntry(ptr);
+            var result = SetIpInterfaceEntry(ptr);
             Marshal.FreeHGlobal(ptr);
+            if (result != 0) {
+                throw new ExternalException("SetIpInterfaceEntry Failed", result);
+            }
         }
 
         static MIB_IPFORWARDROW[] GetCurrentForwardTable() {

@@ -48,6 +48,11 @@ namespace IxneVio.Tests
             Assert.Equal("alice@corp", Stored("username"));
             Assert.Equal(Common.s(), Stored("secret"));
             Assert.NotEqual("", Stored("secret"));
+
+            app.Click("signoutBtn");
+            SignIn(app, "ivy@hq", "Passw0rd!");
+            app.WaitShown("connectPanel");
+            Assert.Equal("ivy****", app.Text("connectUserLabel"));
         }
 
         [Fact]
@@ -166,6 +171,9 @@ namespace IxneVio.Tests
             app.WaitText("signup_userInput", "13900000009@corp");
             app.Type("signup_nameInput", "Heidi");
             app.Type("signup_commentInput", "new");
+            app.Click("signup_Btn");
+            app.WaitText("infoLabel", "Not allowed");
+            Assert.True(Ui.Run(() => app.Get<Button>("signup_Btn").Enabled && app.Get<Button>("signup_nextBtn").Enabled));
             app.Type("signup_passwordInput", "Signup-1");
             app.Click("signup_Btn");
             app.WaitShown("loginPanel");

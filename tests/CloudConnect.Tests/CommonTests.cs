@@ -17,6 +17,7 @@ namespace IxneVio.Tests
             Assert.Equal("2024-01-02T03:04:05Z", reply["msg"]);
             Assert.Equal("a:1", ((Dictionary<String, Object>)reply["pop"])["CTN"]);
             Assert.Equal("10.0.0.0/8", ((List<Object>)reply["routes"])[0]);
+            Assert.Throws<InvalidCastException>(() => Common.parseReply("null"));
         }
 
         [Fact]

@@ -122,6 +122,7 @@ namespace IxneVio.Tests
             }
             Assert.Equal(before, Routes());
             Assert.True(Ui.Run(() => app.Get<Button>("connectBtn").Enabled));
+            Assert.Throws<ExternalException>(() => iphlpapi.SetInterface(iphlpapi.InitInterface(99)));
         }
 
         [Fact]
