@@ -272,12 +272,11 @@ namespace IxneVio {
         }
 
         public static void DeleteRoute(uint interfaceIndex) {
-            var ptr3 = IntPtr.Zero;
             var size = 0;
             // This first call passes no buffer and only fills size with the bytes the table needs.
             // The second call copies the table into a buffer of that size. bOrder true returns the
             // rows sorted.
-            GetIpForwardTable(ptr3, ref size, true);
+            GetIpForwardTable(IntPtr.Zero, ref size, true);
             var pIpForwardTable = Marshal.AllocHGlobal(size);
             GetIpForwardTable(pIpForwardTable, ref size, true);
             var t = ReadIPForwardTable(pIpForwardTable);
@@ -299,8 +298,8 @@ namespace IxneVio {
             // a deletion throws.
             var ptr = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MIB_IPFORWARDROW)));
             try {
-                foreach (var fila in rows) {
-                    Marshal.StructureToPtr(fila, ptr, false);
+                foreach (var row in rows) {
+                    Marshal.StructureToPtr(row, ptr, false);
                     DeleteIpForwardEntry(ptr);
                 }
             } finally {
@@ -315,13 +314,13 @@ namespace IxneVio {
             forwardRow.dwForwardMask = destMask;
             forwardRow.dwForwardNextHop = nextHopIPAddress;
             forwardRow.dwForwardIfIndex = ifIndex;
-            forwardRow.dwForwardPolicy = Convert.ToUInt32(0);
+            forwardRow.dwForwardPolicy = 0;
             // Type 4 marks an indirect route and protocol 3 a route added by network management.
             // Metrics 2 to 5 set to -1 are unused.
-            forwardRow.dwForwardType = Convert.ToUInt32(4);
-            forwardRow.dwForwardProto = Convert.ToUInt32(3);
-            forwardRow.dwForwardAge = Convert.ToUInt32(0);
-            forwardRow.dwForwardNextHopAS = Convert.ToUInt32(0);
+            forwardRow.dwForwardType = 4;
+            forwardRow.dwForwardProto = 3;
+            forwardRow.dwForwardAge = 0;
+            forwardRow.dwForwardNextHopAS = 0;
             forwardRow.dwForwardMetric1 = metric;
             forwardRow.dwForwardMetric2 = -1;
             forwardRow.dwForwardMetric3 = -1;
@@ -342,11 +341,11 @@ namespace IxneVio {
             forwardRow.dwForwardMask = destMask;
             forwardRow.dwForwardNextHop = nextHopIPAddress;
             forwardRow.dwForwardIfIndex = ifIndex;
-            forwardRow.dwForwardPolicy = Convert.ToUInt32(0);
-            forwardRow.dwForwardType = Convert.ToUInt32(4);
-            forwardRow.dwForwardProto = Convert.ToUInt32(3);
-            forwardRow.dwForwardAge = Convert.ToUInt32(0);
-            forwardRow.dwForwardNextHopAS = Convert.ToUInt32(0);
+            forwardRow.dwForwardPolicy = 0;
+            forwardRow.dwForwardType = 4;
+            forwardRow.dwForwardProto = 3;
+            forwardRow.dwForwardAge = 0;
+            forwardRow.dwForwardNextHopAS = 0;
             forwardRow.dwForwardMetric1 = -1;
             forwardRow.dwForwardMetric2 = -1;
             forwardRow.dwForwardMetric3 = -1;
