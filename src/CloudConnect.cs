@@ -319,7 +319,6 @@ namespace IxneVio
         /// starts a reconnect only when none is pending.
         /// </summary>
         public void eventMsg(int data) {
-            String.Format("get event code:{0}",data);
             if (data == 10013 && doReconnect == 0)
             {
                 doReconnect = 2;
@@ -504,8 +503,7 @@ namespace IxneVio
                     if (this.last.AddSeconds(10) < DateTime.Now)
                     {
                         this.cTap.vpnStream.SendKeepAlive(true);
-                        this.last = DateTime.Now;
-                        this.last = this.last.AddSeconds(-5);
+                        this.last = DateTime.Now.AddSeconds(-5);
                         return;
                     }
                     else if (this.last.AddSeconds(4) < DateTime.Now)
@@ -571,7 +569,6 @@ namespace IxneVio
             // Cleared right after being copied into args, so each attempt needs the key entered
             // again.
             secretkeyInput.Text = "";
-            infoLabel.Text = "";
             loginPanel.Enabled = false;
             Common.initHttpClient();
 
@@ -654,7 +651,6 @@ namespace IxneVio
                 args["version"] = ver[0] + "." + (int.Parse(ver[1]) * 100 + int.Parse(ver[2])).ToString("D2");
 
                 infoLabel.Text = "";
-                loginPanel.Enabled = false;
                 Common.apiProcess(args, logined);
             }
         }
@@ -677,9 +673,6 @@ namespace IxneVio
                         infoLabel.Text = (String)data["msg"];
                     }
                     disconnect();
-                }
-                if (data.ContainsKey("ipinfo")) {
-                    Dictionary<String, Object> ipinfo = (Dictionary<String, Object>)data["ipinfo"];
                 }
             }
         }
