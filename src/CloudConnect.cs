@@ -745,16 +745,16 @@ namespace IxneVio
                     } else {
                         userinfoLabel.Text = "";
                     }
-                    bool sid = false;
+                    bool next = false;
                     // The "next" flag is passed to Common.sets together with the secret.
                     if (data.ContainsKey("next") && (bool)data["next"]==true)
                     {
-                        sid = true;
+                        next = true;
                     }
                     if (data.ContainsKey("secret"))
                     {
                         Common.setu((String)data["username"]);
-                        Common.sets((String)data["secret"],sid);
+                        Common.sets((String)data["secret"],next);
                     }
 
                     // autostart comes from the autorun registry value or the checkbox, so a
@@ -1065,12 +1065,11 @@ namespace IxneVio
             if (data.ContainsKey("ok") && (bool)data["ok"] == true && data.ContainsKey("session"))
             {
                 connectBtn.Enabled = false;
-                // This local pop shadows the field. data["pop"] must hold all three of CTN, CUN
-                // and CMN, or the lookups throw.
-                Dictionary<String, Object> pop = (Dictionary<String, Object>)data["pop"];
-                this.pop["CTN"] = (String)pop["CTN"];
-                this.pop["CUN"] = (String)pop["CUN"];
-                this.pop["CMN"] = (String)pop["CMN"];
+                // data["pop"] must hold all three of CTN, CUN and CMN, or the lookups throw.
+                Dictionary<String, Object> replyPop = (Dictionary<String, Object>)data["pop"];
+                this.pop["CTN"] = (String)replyPop["CTN"];
+                this.pop["CUN"] = (String)replyPop["CUN"];
+                this.pop["CMN"] = (String)replyPop["CMN"];
                 Dictionary<String, Object> ipinfo = (Dictionary<String, Object>)data["ipinfo"];
                 // The server matching ipinfo["ISP"] is used when pop has that key, otherwise CTN.
                 // The entries not matching the ISP are added below as extra server routes.
@@ -1104,15 +1103,15 @@ namespace IxneVio
 
                 Dictionary<String, Object> dhcp = (Dictionary<String, Object>)data["dhcp"];
                 String key = (String)data["tkey"];
-                UInt64 session = 0;
+                UInt64 sessionId = 0;
                 // A tkey longer than 120 characters means the session id and key both arrive
                 // RSA-encrypted and go through Common.rsaDecrypt. A shorter tkey is plain base64
                 // and the session id plain decimal. UInt64.Parse throws on anything else.
                 if (key.Length > 120) {
-                    session = UInt64.Parse(Common.rsaDecrypt((String)data["sessionid"]));
+                    sessionId = UInt64.Parse(Common.rsaDecrypt((String)data["sessionid"]));
                     key = Common.rsaDecrypt(key);
                 } else {
-                    session = UInt64.Parse((String)data["sessionid"]);
+                    sessionId = UInt64.Parse((String)data["sessionid"]);
                     key = Encoding.ASCII.GetString(Convert.FromBase64String(key));
                 }
                 String nonce = (String)data["nonce"];
@@ -1137,7 +1136,7 @@ namespace IxneVio
                 if (data.ContainsKey("algorithm")) {
                     algorithm = (String)data["algorithm"];
                 }
-                this.cTap.initConnection(Common.u(), (String)data["session"], session, (string)dhcp["ip"], (string)dhcp["gateway"], (string)dhcp["cidr"], dns, key, nonce, algorithm);
+                this.cTap.initConnection(Common.u(), (String)data["session"], sessionId, (string)dhcp["ip"], (string)dhcp["gateway"], (string)dhcp["cidr"], dns, key, nonce, algorithm);
 
 
                 // Set before connectAction so a second connect() is already refused. connect_cb
