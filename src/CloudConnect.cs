@@ -281,12 +281,12 @@ namespace IxneVio
 
             Common.apiProcess(values, checkVersion);
 
-            userInput.Text = Common.u();
+            userInput.Text = Common.username();
             // toLoginPanel is deferred to the first timer tick because Focus() has no effect
             // before the form is shown.
             _toLoginPanel = 1;
             // Silent login only when both a stored username and a stored secret exist.
-            if (Common.u().Length > 0 && Common.s().Length > 0)
+            if (Common.username().Length > 0 && Common.secret().Length > 0)
             {
                 autoLogin();
             }
@@ -637,7 +637,7 @@ namespace IxneVio
 
         private void autoLogin()
         {
-            if (Common.u().Length > 0 && Common.s().Length > 0)
+            if (Common.username().Length > 0 && Common.secret().Length > 0)
             {
                 loginPanel.Enabled = false;
                 Dictionary<string, Object> args = new Dictionary<string, Object>();
@@ -645,8 +645,8 @@ namespace IxneVio
                 args["action"] = "login";
                 args["udid"] = Common.udid();
                 args["deviceType"] = Common.deviceName();
-                args["username"] = Common.u();
-                args["secret"] = Common.s();
+                args["username"] = Common.username();
+                args["secret"] = Common.secret();
                 String[] ver = Assembly.GetExecutingAssembly().GetName().Version.ToString().Split('.');
                 args["version"] = ver[0] + "." + (int.Parse(ver[1]) * 100 + int.Parse(ver[2])).ToString("D2");
 
@@ -681,7 +681,7 @@ namespace IxneVio
         /// </summary>
         private void checkConnection()
         {
-            if (Common.u().Length > 0 && Common.s().Length > 0)
+            if (Common.username().Length > 0 && Common.secret().Length > 0)
             {
                 if (this.TunConnected)
                 {
@@ -689,8 +689,8 @@ namespace IxneVio
                     args["action"] = "checkConnection";
                     args["udid"] = Common.udid();
                     args["deviceType"] = Common.deviceName();
-                    args["username"] = Common.u();
-                    args["secret"] = Common.s();
+                    args["username"] = Common.username();
+                    args["secret"] = Common.secret();
                     Common.apiProcess(args, connectionChecked);
                 }
             }
@@ -746,15 +746,15 @@ namespace IxneVio
                         userinfoLabel.Text = "";
                     }
                     bool next = false;
-                    // The "next" flag is passed to Common.sets together with the secret.
+                    // The "next" flag is passed to Common.setSecret together with the secret.
                     if (data.ContainsKey("next") && (bool)data["next"]==true)
                     {
                         next = true;
                     }
                     if (data.ContainsKey("secret"))
                     {
-                        Common.setu((String)data["username"]);
-                        Common.sets((String)data["secret"],next);
+                        Common.setUsername((String)data["username"]);
+                        Common.setSecret((String)data["secret"],next);
                     }
 
                     // autostart comes from the autorun registry value or the checkbox, so a
@@ -767,7 +767,7 @@ namespace IxneVio
                 {
                     // A refused login clears the stored secret, so autoLogin and the timer's
                     // re-login stop sending it.
-                    Common.sets("", false);
+                    Common.setSecret("", false);
                 }
                 // Runs whether or not "ok" was true. Each "SET NEW ..." code swaps the login panel
                 // for the matching setup panel with the username locked.
@@ -863,7 +863,7 @@ namespace IxneVio
         {
             infoLabel.Text = "";
             disconnect();
-            Common.sets("", true);
+            Common.setSecret("", true);
             secondcodeInput.Text = "";
             secretkeyInput.Text = "";
             passwordInput.Text = "";
@@ -1136,7 +1136,7 @@ namespace IxneVio
                 if (data.ContainsKey("algorithm")) {
                     algorithm = (String)data["algorithm"];
                 }
-                this.cTap.initConnection(Common.u(), (String)data["session"], sessionId, (string)dhcp["ip"], (string)dhcp["gateway"], (string)dhcp["cidr"], dns, key, nonce, algorithm);
+                this.cTap.initConnection(Common.username(), (String)data["session"], sessionId, (string)dhcp["ip"], (string)dhcp["gateway"], (string)dhcp["cidr"], dns, key, nonce, algorithm);
 
 
                 // Set before connectAction so a second connect() is already refused. connect_cb
@@ -1157,7 +1157,7 @@ namespace IxneVio
                 // user back to sign-in.
                 if (((String)data["msg"]).IndexOf("登录") >= 0 || ((String)data["msg"]).IndexOf("login again") >= 0)
                 {
-                    Common.sets("", true);
+                    Common.setSecret("", true);
                     secondcodeInput.Text = "";
                     secretkeyInput.Text = "";                    
                     passwordInput.Text = "";
@@ -1181,8 +1181,8 @@ namespace IxneVio
 
                 args["action"] = "initConnectSession";
                 args["udid"] = Common.udid();
-                args["username"] = Common.u();
-                args["secret"] = Common.s();
+                args["username"] = Common.username();
+                args["secret"] = Common.secret();
                 args["token"] = this.connectToken;
                 args["mtls"] = Common.rsaPublicKey();
                 connectBtn.Enabled = false;
@@ -1198,7 +1198,7 @@ namespace IxneVio
                 System.TimeSpan t = DateTime.Now.Subtract(this.connect_start_time);
                 // Clamped at 0 in case the clock moved back during the connect.
                 long ms = Math.Max(0, (long)t.TotalMilliseconds);
-                String uid = Common.u();
+                String uid = Common.username();
                 // Only the part after '@' is logged, e.g. "user@corp" gives "corp". A name with no
                 // '@', or one starting with it, is logged whole.
                 int atIdx = uid.IndexOf("@");

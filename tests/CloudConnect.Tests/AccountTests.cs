@@ -46,7 +46,7 @@ namespace IxneVio.Tests
 
             Assert.Equal("ali****orp", app.Text("connectUserLabel"));
             Assert.Equal("alice@corp", Stored("username"));
-            Assert.Equal(Common.s(), Stored("secret"));
+            Assert.Equal(Common.secret(), Stored("secret"));
             Assert.NotEqual("", Stored("secret"));
 
             app.Click("signoutBtn");
@@ -232,7 +232,7 @@ namespace IxneVio.Tests
             app.Click("signoutBtn");
             Assert.True(app.Shown("loginPanel"));
             Assert.False(app.Shown("connectPanel"));
-            Assert.Equal("", Common.s());
+            Assert.Equal("", Common.secret());
             Assert.Equal("", Stored("secret"));
             Assert.Equal("", app.Text("passwordInput"));
         }

@@ -23,14 +23,14 @@ namespace IxneVio.Tests
         [Fact]
         public void SecretKeptForRunAndStoredOnlyWithNext()
         {
-            Common.sets("first", true);
-            Common.sets("second", false);
-            Assert.Equal("second", Common.s());
+            Common.setSecret("first", true);
+            Common.setSecret("second", false);
+            Assert.Equal("second", Common.secret());
             Assert.Equal("first", Common.GetRegistData("secret"));
-            Common.sets("", false);
-            Assert.Equal("", Common.s());
+            Common.setSecret("", false);
+            Assert.Equal("", Common.secret());
             Assert.Equal("first", Common.GetRegistData("secret"));
-            Common.sets("", true);
+            Common.setSecret("", true);
             Assert.Equal("", Common.GetRegistData("secret"));
         }
     }

@@ -157,7 +157,7 @@ namespace IxneVio.Tests
             app.Call("connectSessionInited", new Dictionary<String, Object> { { "ok", false }, { "msg", "登录已失效，请重新登录" } });
             Assert.True(app.Shown("loginPanel"));
             Assert.False(app.Shown("connectPanel"));
-            Assert.Equal("", Common.s());
+            Assert.Equal("", Common.secret());
         }
 
         [Fact]
@@ -184,7 +184,7 @@ namespace IxneVio.Tests
         {
             App app = SignedIn();
             Dictionary<String, Object> reply = Post("initConnectSession", "udid", Common.udid(), "username", "grace@corp",
-                "secret", Common.s(), "token", app.Get<String>("connectToken"));
+                "secret", Common.secret(), "token", app.Get<String>("connectToken"));
             ClientTap tap = new ClientTap();
             tap.setServer((String)((Dictionary<String, Object>)reply["pop"])["CUN"]);
             tap.initConnection("grace@corp", (String)reply["session"], UInt64.Parse((String)reply["sessionid"]), "10.8.0.2", "10.8.0.1", "24", "",

@@ -189,7 +189,7 @@ namespace IxneVio.Tests
         /// </summary>
         protected static void NewRun()
         {
-            typeof(Common).GetField("secret", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            typeof(Common).GetField("runSecret", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
         protected App Start()
