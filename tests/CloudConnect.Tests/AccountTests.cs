@@ -7,7 +7,8 @@ using Xunit;
 namespace IxneVio.Tests
 {
     /// <summary>
-    /// Jobs 1-6 and 10-12 of GAPS.md, in the window against the API stand-in.
+    /// Start, sign-in, factor setup, reset, sign-up, auto start, sign-out and the tray, in the
+    /// window against the API stand-in.
     /// </summary>
     public class AccountTests : TestBase
     {

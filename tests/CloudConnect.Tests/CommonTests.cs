@@ -5,7 +5,7 @@ using Xunit;
 namespace IxneVio.Tests
 {
     /// <summary>
-    /// The rules under the jobs: how replies are read and how the secret is kept.
+    /// How API replies are read and how the secret is kept.
     /// </summary>
     public class CommonTests
     {

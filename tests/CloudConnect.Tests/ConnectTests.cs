@@ -13,8 +13,8 @@ using Xunit;
 namespace IxneVio.Tests
 {
     /// <summary>
-    /// Jobs 7-9 of GAPS.md through the window, ClientTap, the native stand-in and the tunnel
-    /// servers, then their error paths and route bookkeeping.
+    /// Connecting, disconnecting and a network change, through the window, ClientTap, the native
+    /// stand-in and the tunnel servers, then their error paths and route bookkeeping.
     /// </summary>
     public class ConnectTests : TestBase
     {
