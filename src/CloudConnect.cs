@@ -34,8 +34,8 @@ namespace IxneVio
         static bool IsActive()
         {
             IntPtr foregroundWindowHandle = GetForegroundWindow();
-            int foregroundWindowId = FindWindow(null, "CloudConnect");
-            IntPtr myWindowHandle = new IntPtr(foregroundWindowId);
+            int myWindowId = FindWindow(null, "CloudConnect");
+            IntPtr myWindowHandle = new IntPtr(myWindowId);
 
             return foregroundWindowHandle == myWindowHandle;
         }
